@@ -1,0 +1,3 @@
+namespace alvitia.nfc.Card
+{
+}
