@@ -497,29 +497,27 @@ namespace alvitia.nfc.Card
         }
 
         /// <summary>
-        /// Add value (only stores the listener; no command is sent)
+        /// Add value into the card's transfer buffer; follow with transfer
         /// </summary>
         /// <param name="bBlockNo">Block address to perform the operation</param>
         /// <param name="pValue">if you want to add 10, then insert byte[]{10,00,00,00}</param>
         /// <param name="listener">Listener</param>
         public virtual void increment(byte bBlockNo, byte[] pValue, onReceiveIncrementListener listener)
         {
-            // Only the listener is stored here; this method sends nothing and never calls it.
             this.mOnReceiveIncrementListener = listener;
-
+            dataExchange(new byte[] { PHAL_MFC_CMD_INCREMENT, bBlockNo }, new onReceiveValueCmdListenerAnonymousInnerClass(this, pValue, isSuc => { if (mOnReceiveIncrementListener != null) mOnReceiveIncrementListener.onReceiveIncrement(isSuc); }));
         }
 
         /// <summary>
-        /// Minus value (only stores the listener; no command is sent)
+        /// Minus value into the card's transfer buffer; follow with transfer
         /// </summary>
         /// <param name="bBlockNo">Block address to perform the operation</param>
         /// <param name="pValue">if you want to minus 10, then insert byte[]{10,00,00,00}</param>
         /// <param name="listener">Listener</param>
         public virtual void decrement(byte bBlockNo, byte[] pValue, onReceiveDecrementListener listener)
         {
-            // Only the listener is stored here; this method sends nothing and never calls it.
             this.mOnReceiveDecrementListener = listener;
-
+            dataExchange(new byte[] { PHAL_MFC_CMD_DECREMENT, bBlockNo }, new onReceiveValueCmdListenerAnonymousInnerClass(this, pValue, isSuc => { if (mOnReceiveDecrementListener != null) mOnReceiveDecrementListener.onReceiveDecrement(isSuc); }));
         }
 
         /// <summary>
@@ -554,15 +552,44 @@ namespace alvitia.nfc.Card
         }
 
         /// <summary>
-        /// Restore (only stores the listener; no command is sent)
+        /// Restore the block's value into the card's transfer buffer; follow with transfer
         /// </summary>
         /// <param name="bBlockNo"></param>
         /// <param name="listener"></param>
         public virtual void restore(byte bBlockNo, onReceiveRestoreListener listener)
         {
-            // Only the listener is stored here; this method sends nothing and never calls it.
             this.mOnReceiveRestoreListener = listener;
+            dataExchange(new byte[] { PHAL_MFC_CMD_RESTORE, bBlockNo }, new onReceiveValueCmdListenerAnonymousInnerClass(this, new byte[4], isSuc => { if (mOnReceiveRestoreListener != null) mOnReceiveRestoreListener.onReceiveRestore(isSuc); }));
+        }
 
+        /// <summary>
+        /// Value commands go out in two exchanges like write: the command and block number, then,
+        /// if the card accepted it, the 4-byte value. The second exchange's result is reported.
+        /// </summary>
+        private class onReceiveValueCmdListenerAnonymousInnerClass : onReceiveDataExchangeListener
+        {
+            private readonly Mifare outerInstance;
+            private byte[] valueTemp;
+            private Action<bool> resultTemp;
+
+            public onReceiveValueCmdListenerAnonymousInnerClass(Mifare outerInstance, byte[] valueTemp, Action<bool> resultTemp)
+            {
+                this.outerInstance = outerInstance;
+                this.valueTemp = valueTemp;
+                this.resultTemp = resultTemp;
+            }
+
+            public void onReceiveDataExchange(bool isSuc, byte[] returnBytes)
+            {
+                if (isSuc && valueTemp != null)
+                {
+                    outerInstance.dataExchange(valueTemp, new onReceiveValueCmdListenerAnonymousInnerClass(outerInstance, null, resultTemp));
+                }
+                else
+                {
+                    resultTemp(isSuc);
+                }
+            }
         }
 
         /// <summary>
@@ -1505,10 +1532,10 @@ namespace alvitia.nfc.Card
             if (valueByte == null || valueByte.Length < 4)
                 return (int)0;
 
-            // The first byte is the most significant. For example, {0x00,0x00,0x01,0x02} gives
-            // 0x00000102, which is 258. {0xFF,0xFF,0xFF,0xFF} gives the int -1, so callers mask
-            // the result with 0xFFFFFFFFL to read it as 4294967295.
-            value = ((valueByte[0] & 0xFF) << 24 | (valueByte[1] & 0xFF) << 16 | (valueByte[2] & 0xFF) << 8 | (valueByte[3] & 0xFF) & 0xFF);
+            // The first byte is the least significant, as in MIFARE value blocks. For example,
+            // {0x02,0x01,0x00,0x00} gives 0x00000102, which is 258. {0xFF,0xFF,0xFF,0xFF} gives the
+            // int -1, so callers mask the result with 0xFFFFFFFFL to read it as 4294967295.
+            value = ((valueByte[3] & 0xFF) << 24 | (valueByte[2] & 0xFF) << 16 | (valueByte[1] & 0xFF) << 8 | (valueByte[0] & 0xFF) & 0xFF);
 
             return value;
         }
@@ -1520,13 +1547,13 @@ namespace alvitia.nfc.Card
         /// <returns>Byte Data</returns>
         public virtual byte[] getValueBytes(long value)
         {
-            // Only the low 32 bits of value are kept, most significant byte first, matching the
-            // order getValue reads. For example, 258 gives {0x00,0x00,0x01,0x02}.
+            // Only the low 32 bits of value are kept, least significant byte first, matching the
+            // order getValue reads. For example, 258 gives {0x02,0x01,0x00,0x00}.
             return new byte[] {
-            (byte)(((value & 0xFF000000) >> 24) & 0xFF),
-            (byte)(((value & 0x00FF0000) >> 16) & 0xFF),
+            (byte)((value & 0x000000FF) & 0xFF),
             (byte)(((value & 0x0000FF00) >> 8) & 0xFF),
-            (byte)((value & 0x000000FF) & 0xFF)
+            (byte)(((value & 0x00FF0000) >> 16) & 0xFF),
+            (byte)(((value & 0xFF000000) >> 24) & 0xFF)
         };
         }
     }

@@ -334,7 +334,7 @@ namespace alvitia.nfc.Card{
             // (100 pages) read 4-51 and 52-99, then 4 pages from 100.
             if ((endAddress & 0xFF) - (startAddress & 0xFF) + 1 >= 48)
             {
-                while (!((currEndAddress & 0xFF) > (endAddress & 0xFF)))
+                while (!(currEndAddress > (endAddress & 0xFF)))
                 {
                     // Copies the returned length while retIndex advances a fixed 192. The buffer
                     // only lines up if each chunk returns 192 bytes.
@@ -376,7 +376,7 @@ namespace alvitia.nfc.Card{
 
             if ((endAddress & 0xFF) - (startAddress & 0xFF) + 1 >= 48)
             {
-                while (!((currEndAddress & 0xFF) > (endAddress & 0xFF)))
+                while (!(currEndAddress > (endAddress & 0xFF)))
                 {
                     byte[] tempBytes = longReadSingle((byte)currStartAddress, 48);
                     Array.Copy(tempBytes, 0, retDate, retIndex, tempBytes.Length);
@@ -426,8 +426,6 @@ namespace alvitia.nfc.Card{
             Thread thread = new Thread(() => {
                 try
                 {
-                    // With the blocking overload here returning false, this reports ERR_WRITE_FAIL
-                    // unless a subclass overrides it.
                     bool b = NdefTextWrite(textTemp);
                     if (b)
                     {
@@ -468,7 +466,7 @@ namespace alvitia.nfc.Card{
         /// <param name="text"> write data in NDEF Message </param>
         public virtual bool NdefTextWrite(String text)
         {
-            return false;
+            return longWrite(4, new NdefMessage(NDEF_TYPE, System.Text.Encoding.UTF8.GetBytes(text)).toTlvBytes());
         }
 
 
@@ -483,7 +481,7 @@ namespace alvitia.nfc.Card{
         /// <param name="listener">progress callback</param>
         public virtual bool NdefTextWriteWithScheduleCallback(String text, onReceiveScheduleListener listener)
         {
-            return false;
+            return longWriteWithScheduleCallback(4, new NdefMessage(NDEF_TYPE, System.Text.Encoding.UTF8.GetBytes(text)).toTlvBytes(), listener);
         }
         public interface onReceiveLongReadListener
         {

@@ -454,7 +454,13 @@ namespace alvitia.nfc.DeviceManager
 
         public void release()
         {
-            semaphore.Release();
+            try
+            {
+                semaphore.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+            }
         }
 
         /// <summary>
@@ -739,7 +745,8 @@ namespace alvitia.nfc.DeviceManager
                                 bytCardSn = new byte[8];
                                 bytCarATS = new byte[rcvBytes.Length - 9];
                                 System.Array.Copy(rcvBytes, 1, bytCardSn, 0, 8);
-                                System.Array.Copy(rcvBytes, 1, bytCarATS, 0, rcvBytes.Length - 9);
+                                System.Array.Copy(rcvBytes, 9, bytCarATS, 0, rcvBytes.Length - 9);
+                                feliCa = new FeliCa(this, bytCardSn, bytCarATS);
                             }
                             else
                             {
@@ -953,6 +960,14 @@ namespace alvitia.nfc.DeviceManager
                     if (mOnReceiveRfIso15693WriteMultipleBlockListener != null)
                     {
                         mOnReceiveRfIso15693WriteMultipleBlockListener.onReceiveRfIso15693WriteMultipleBlock(isSuc);
+                    }
+                    break;
+
+                case 228:
+                    //锁定Block
+                    if (mOnReceiveRfIso15693LockBlockListener != null)
+                    {
+                        mOnReceiveRfIso15693LockBlockListener.onReceiveRfIso15693LockBlock(isSuc);
                     }
                     break;
 

@@ -436,8 +436,8 @@ namespace alvitia.nfc.DeviceManager
             {
                 throw new DeviceNoResponseException("设备无响应");
             }
-            // Returns the logical negation of the flag stored by the listener.
-            return !isCmdRunSucFlag[0];
+            // Returns the flag stored by the listener: true when the RF field was closed.
+            return isCmdRunSucFlag[0];
         }
 
 

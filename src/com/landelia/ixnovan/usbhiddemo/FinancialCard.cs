@@ -49,7 +49,7 @@ namespace com.landelia.ixnovan.usbhiddemo
                 // eg:20 22 09 09 12 52 09 09 09 09 05 55 03 60 00 01 20 01
                 String tradeMoneyStr = String.Format("{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}.{5:x2} 元", returnBytes[6], returnBytes[7], returnBytes[8],
                                                     returnBytes[9], returnBytes[10], returnBytes[11]);
-                tradeMoneyStr = tradeMoneyStr.Replace("^(0+)", "");
+                tradeMoneyStr = System.Text.RegularExpressions.Regex.Replace(tradeMoneyStr, "^(0+)", "");
                 strBuilder.Append("\r\n" + String.Format("20{0:x2}.{1:x2}.{2:x2} {3:x2}:{4:x2}:{5:x2} {6} {7}", returnBytes[0], returnBytes[1],
                                                         returnBytes[2], returnBytes[3], returnBytes[4], returnBytes[5], transTypeString, tradeMoneyStr));
 
