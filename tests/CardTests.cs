@@ -111,6 +111,7 @@ namespace NfcSdk.Tests
             card.transfer(5, new ValueListener(this));
             Assert.Equal(new[] { "increment True", "transfer True" }, Heard(1));
             Assert.Equal(new byte[] { 0x01, 0x01, 0, 0 }, card.readValue(5));
+            Assert.Throws<CardNoResponseException>(() => card.readValue(6));
 
             Assert.False(card.incrementTransfer(6, 5, new byte[] { 1, 0, 0, 0 }));
             Assert.Throws<CardNoResponseException>(() => card.read(8));
@@ -219,6 +220,12 @@ namespace NfcSdk.Tests
             Assert.Throws<CardNoResponseException>(() => card.read(1, Hex("0F"), 1, Hex("8001")));
             Assert.Throws<CardNoResponseException>(() => card.read(1, Hex("0F09"), 2, Hex("8001")));
             Assert.False(card.write(0, Hex("0F09"), 1, Hex("8001"), block));
+
+            int removals = reader.StandIn.Log.Split("no card").Length;
+            System.IO.File.Delete(reader.StandIn.CardFile);
+            Wait.Until(() => reader.StandIn.Log.Split("no card").Length > removals, "the card to be removed");
+            card.requestResponse(new FelicaListener(this));
+            Assert.Equal("mode False 0", Heard(1).Last());
         }
 
         private class FelicaListener : FeliCa.onReceiveRequestResponseListener, FeliCa.onReceiveRequestServiceListener

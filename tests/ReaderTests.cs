@@ -5,15 +5,22 @@ using Xunit;
 namespace NfcSdk.Tests
 {
     /// <summary>The reader's own requests through UsbNfcDevice and the stand-in reader.</summary>
-    public class ReaderTests : DeviceManager.onReceivePalTestChannelListener
+    public class ReaderTests : DeviceManager.onReceivePalTestChannelListener, DeviceManager.onReceiveConnectionStatusListener
     {
         private byte[] echoed;
         private readonly Semaphore echo = new Semaphore(0, 1);
+        private bool? statusHeard;
 
         void DeviceManager.onReceivePalTestChannelListener.onReceivePalTestChannel(byte[] returnData)
         {
             echoed = returnData;
             echo.Release();
+            throw new System.InvalidOperationException("a listener's own fault");
+        }
+
+        void DeviceManager.onReceiveConnectionStatusListener.onReceiveConnectionStatus(bool blnIsConnection)
+        {
+            statusHeard = blnIsConnection;
         }
 
         [Fact]
@@ -40,10 +47,14 @@ namespace NfcSdk.Tests
             device.requestPalTestChannel(new byte[] { 0xA5, 0x5A, 0x00 }, this);
             Assert.True(echo.WaitOne(1000));
             Assert.Equal(new byte[] { 0xA5, 0x5A, 0x00 }, echoed);
+            Assert.Equal(1, device.getDeviceVersions());
+            Assert.Equal(0, reader.Callback.Count("connected False"));
 
             Assert.Equal(1, reader.Callback.Count("connected True"));
+            device.requestConnectionStatus(this);
             reader.StandIn.Dispose();
             Wait.Until(() => reader.Callback.Count("connected False") == 1, "the disconnection");
+            Wait.Until(() => statusHeard == false, "the status listener to hear the disconnection");
             Assert.False(device.getConnection());
             device.close();
         }

@@ -154,7 +154,7 @@ namespace alvitia.nfc.Card
             public void onReceiveRfmFelicaCmd(bool isSuc, byte[] returnBytes)
             {
                 if (outerInstance.mOnReceiveRequestResponseListener != null)
-                    outerInstance.mOnReceiveRequestResponseListener.onReceiveRequestResponse(isSuc, returnBytes[0]);
+                    outerInstance.mOnReceiveRequestResponseListener.onReceiveRequestResponse(isSuc, isSuc ? returnBytes[0] : (byte)0);
             }
         }
 

@@ -1149,8 +1149,8 @@ namespace alvitia.nfc.Card
                 {
                     if (outerInstance.mOnReceiveReadValueListener != null)
                     {
-                        // This path reports address 0 and null value bytes.
-                        outerInstance.mOnReceiveReadValueListener.onReceiveReadValue(isSuc, 0, null);
+                        // This path reports failure, address 0 and null value bytes.
+                        outerInstance.mOnReceiveReadValueListener.onReceiveReadValue(false, 0, null);
                     }
                 }
                 else

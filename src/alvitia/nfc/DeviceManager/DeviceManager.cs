@@ -358,6 +358,10 @@ namespace alvitia.nfc.DeviceManager
             {
                 mDeviceManagerCallback.onReceiveConnectionStatus(isConnected);
             }
+            if (mOnReceiveConnectionStatusListener != null)
+            {
+                mOnReceiveConnectionStatusListener.onReceiveConnectionStatus(isConnected);
+            }
         }
 
         /// <summary>

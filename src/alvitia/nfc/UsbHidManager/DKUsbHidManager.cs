@@ -71,7 +71,14 @@ namespace alvitia.nfc.UsbHidManager
                         }
                         byte[] data = new byte[Math.Min((int)report[0], INPUT_REPORT_LEN - 1)];
                         Array.Copy(report, 1, data, 0, data.Length);
-                        pushReceiveData?.Invoke(data);
+                        try
+                        {
+                            pushReceiveData?.Invoke(data);
+                        }
+                        catch (Exception e)
+                        {
+                            alvitia.DKLog.Log.e(e.ToString());
+                        }
                     }
                 }
                 catch (Exception)
