@@ -80,16 +80,11 @@ namespace alvitia.nfc.DKCloudID
             byte[] bytes = new byte[length];
             try
             {
-                int count = 0;
-                while (count < length)
-                {
-                    int n = stream.Read(bytes, count, length - count);
-                    if (n <= 0)
-                    {
-                        throw new DKCloudIDException("身份证云解析服务关闭了连接");
-                    }
-                    count += n;
-                }
+                stream.ReadExactly(bytes);
+            }
+            catch (System.IO.EndOfStreamException)
+            {
+                throw new DKCloudIDException("身份证云解析服务关闭了连接");
             }
             catch (System.IO.IOException)
             {

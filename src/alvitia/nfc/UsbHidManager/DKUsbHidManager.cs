@@ -59,16 +59,7 @@ namespace alvitia.nfc.UsbHidManager
                     byte[] report = new byte[INPUT_REPORT_LEN];
                     while (!closed)
                     {
-                        int count = 0;
-                        while (count < INPUT_REPORT_LEN)
-                        {
-                            int n = stream.Read(report, count, INPUT_REPORT_LEN - count);
-                            if (n <= 0)
-                            {
-                                throw new IOException("device removed");
-                            }
-                            count += n;
-                        }
+                        stream.ReadExactly(report);
                         byte[] data = new byte[Math.Min((int)report[0], INPUT_REPORT_LEN - 1)];
                         Array.Copy(report, 1, data, 0, data.Length);
                         try
