@@ -111,6 +111,10 @@ namespace NfcSdk.Tests
             card.transfer(5, new ValueListener(this));
             Assert.Equal(new[] { "increment True", "transfer True" }, Heard(1));
             Assert.Equal(new byte[] { 0x01, 0x01, 0, 0 }, card.readValue(5));
+            Assert.True(card.decrementTransfer(5, 5, new byte[] { 0x02, 0x01, 0, 0 }));
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, card.readValue(5));
+            Assert.True(card.incrementTransfer(5, 5, new byte[] { 1, 0, 0, 0 }));
+            Assert.Equal(new byte[] { 0, 0, 0, 0 }, card.readValue(5));
             Assert.Throws<CardNoResponseException>(() => card.readValue(6));
 
             Assert.False(card.incrementTransfer(6, 5, new byte[] { 1, 0, 0, 0 }));

@@ -30,7 +30,7 @@ namespace NfcSdk.Tests
         {
             using StandInReader reader = new StandInReader(StandInReader.Sample("bank"));
             using Demo demo = new Demo(reader);
-            demo.Expect("检测到金融IC卡", "卡号：6222021234567890", "2026.12.13 09:15:00 交易 12.34 元", "2026.12.01 12:00:00 交易 500.00 元", "无此记录");
+            demo.Expect("检测到金融IC卡", "借记卡卡号：6222021234567890", "2026.12.13 09:15:00 交易 12.34 元", "2026.12.01 12:00:00 交易 500.00 元", "无此记录");
             demo.Close();
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using alvitia.nfc.Card;
 using alvitia.nfc.DeviceManager;
 using alvitia.nfc.DKException;
 using alvitia.Tool;
@@ -52,6 +53,24 @@ namespace NfcSdk.Tests
             device.DataReceived(corrupt);
             device.DataReceived(Reply(0x72, 0x00, 0x08));
             Assert.Equal(new[] { "version 5", "voltage 3.3", "version 7", "version 8" }, heard);
+            device.close();
+        }
+
+        [Fact]
+        public void SearchRepliesSetAndClearTheCard()
+        {
+            UsbNfcDevice device = DeviceWithoutReader();
+            Events events = new Events();
+            device.CallBack = events;
+            device.DataReceived(Reply(0x63, 0x00, 0x0A, 0xC1, 0xD2, 0xE3, 0xF4, 0x0C, 0x00));
+            Assert.IsType<Topaz>(device.getCard());
+            device.DataReceived(Reply(0x63, 0x01));
+            Assert.Null(device.getCard());
+            Assert.Equal(1, events.Count("card False 0"));
+
+            device.DataReceived(Reply(0x63, 0x00, 0x09));
+            Assert.Equal(1, events.Count("card False 9"));
+            Assert.Equal(0, events.Count("card True 9"));
             device.close();
         }
 

@@ -61,11 +61,11 @@ namespace ConsoleApp1
                                             Log.d("未知CPU卡！");
                                             return false;
                                         }
-                                        cardType1 = "储蓄卡";
+                                        cardType1 = "借记卡";
                         }
                     else
                                     {
-                                        cardType1 = "借记卡";
+                                        cardType1 = "储蓄卡";
                                     }
 
                                     returnBytes = cpuCard.transceive(FinancialCard.CardNumberCmdBytes);

@@ -641,11 +641,10 @@ namespace alvitia.nfc.Card
                 long temp = outerInstance.getValue(returnBytes) & 0xFFFFFFFFL;
                 long vTemp = outerInstance.getValue(pValueTemp) & 0xFFFFFFFFL;
 
-                // A sum above 0xFFFFFFFF is brought back into 32 bits by subtracting 0xFFFFFFFF
-                // from it.
+                // A sum above 0xFFFFFFFF wraps into 32 bits, as the card's own increment does.
                 if (temp + vTemp > 0xFFFFFFFFL)
                 {
-                    temp = temp + vTemp - 0xFFFFFFFFL;
+                    temp = temp + vTemp - 0x100000000L;
                 }
                 else
                 {
@@ -798,11 +797,10 @@ namespace alvitia.nfc.Card
                 long temp = outerInstance.getValue(returnBytes) & 0xFFFFFFFFL;
                 long vTemp = outerInstance.getValue(pValueTemp) & 0xFFFFFFFFL;
 
-                // A negative difference wraps by adding it to 0xFFFFFFFF. For example, 3 - 10
-                // gives 0xFFFFFFFF - 7, which is 0xFFFFFFF8.
+                // A negative difference wraps into 32 bits. For example, 3 - 10 gives 0xFFFFFFF9.
                 if (temp - vTemp < 0)
                 {
-                    temp = 0xFFFFFFFFL + (temp - vTemp);
+                    temp = 0x100000000L + (temp - vTemp);
                 }
                 else
                 {

@@ -604,7 +604,7 @@ namespace alvitia.nfc.DeviceManager
                 //设备读取卡片SN
                 //-------------------------------------------------------------------------------------/
                 case 98:
-                    cpuCard = null; mifare = null; iso15693Card = null; iso14443bCard = null; feliCa = null; ntag21x = null; ultralight = null; desFire = null;
+                    cpuCard = null; mifare = null; iso15693Card = null; iso14443bCard = null; feliCa = null; ntag21x = null; ultralight = null; desFire = null; topaz = null;
                     if (comByteManager.getCmdRunStatus() && isCardResponseComplete(rcvBytes))
                     {
                         int cardType = (int)rcvBytes[0];     //最近的卡片类型
@@ -777,7 +777,7 @@ namespace alvitia.nfc.DeviceManager
                             {
                                 mOnReceiveRfnSearchCardListener.onReceiveRfnSearchCard(false, cardType, bytCardSn, bytCarATS);
                             }
-
+                            break;
                         }
 
                         if (mDeviceManagerCallback != null)
