@@ -31,6 +31,8 @@ namespace NfcSdk.Tests
             using StandInReader reader = new StandInReader(StandInReader.Sample("bank"));
             using Demo demo = new Demo(reader);
             demo.Expect("检测到金融IC卡", "借记卡卡号：6222021234567890", "2026.12.13 09:15:00 交易 12.34 元", "2026.12.01 12:00:00 交易 500.00 元", "无此记录");
+            reader.PlaceCard(StandInReader.Sample("bank").Replace("6222021234567890D2812", "6222029876543210D3012"));
+            demo.Expect("借记卡卡号：6222029876543210");
             demo.Close();
         }
 

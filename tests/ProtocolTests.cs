@@ -75,6 +75,17 @@ namespace NfcSdk.Tests
         }
 
         [Fact]
+        public void OtaWaitsForTheCallersTimeout()
+        {
+            UsbNfcDevice device = DeviceWithoutReader();
+            System.Threading.Tasks.Task<byte[]> ota = System.Threading.Tasks.Task.Run(() => device.OTACmd(new byte[] { 0x01 }, 2000));
+            System.Threading.Thread.Sleep(500);
+            device.DataReceived(Reply(0x02, 0x00, 0x43));
+            Assert.Equal(new byte[] { 0x43 }, ota.Result);
+            device.close();
+        }
+
+        [Fact]
         public void RequestWithoutReaderThrowsDeviceNoResponse()
         {
             UsbNfcDevice device = DeviceWithoutReader();

@@ -21,7 +21,7 @@ namespace ConsoleApp1
 
             usbNfcDevice.CallBack = new DeviceManagerCallbackAnonymousInnerClass();
             //等待输入close指令
-            while (!(Console.ReadLine().ToUpper().Contains("CLOSE")))
+            while (!((Console.ReadLine() ?? "CLOSE").ToUpper().Contains("CLOSE")))
             {
                
             }
@@ -199,6 +199,7 @@ namespace ConsoleApp1
                     {
                                 Log.e(e.Message);
                                 Log.e(e.StackTrace);
+                                return false;
                             }
                         }
                         break;

@@ -93,17 +93,20 @@ namespace alvitia.nfc.Card
             bytes[0] = null;
             deviceManager.requestRfmSentBpduCmd(data, new onReceiveRfmSentBpduCmdListenerAnonymousInnerClass2(this, bytes, isCmdRunSucFlag, semaphore));
 
+            bool ret;
             try
             {
-                bool ret = semaphore.WaitOne(200);
+                ret = semaphore.WaitOne(200);
             }
             catch (Exception e)
             {
                 Log.e(e.StackTrace);
                 throw new CardNoResponseException(CAR_NO_RESPONSE);
             }
-            // The flag array starts false, so a failed command and a callback that never ran both
-            // end up here.
+            if (!ret)
+            {
+                throw new CardNoResponseException(CAR_NO_RESPONSE);
+            }
             if (!isCmdRunSucFlag[0])
             {
                 throw new CardNoResponseException(CAR_RUN_CMD_FAIL);

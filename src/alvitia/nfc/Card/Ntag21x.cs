@@ -253,11 +253,11 @@ namespace alvitia.nfc.Card{
                 {
                     return false;
                 }
-                // No progress is reported after the first chunk. After success a final 100 always
-                // follows.
-                if (indexA != 0 && mOnReceiveWriteScheduleListener != null)
+                // Mid-way percentages count the pages written so far and are sent only while data
+                // remains. After success a final 100 always follows.
+                if ((indexA + 48) * 4 < writeBytes.Length && mOnReceiveWriteScheduleListener != null)
                 {
-                    mOnReceiveWriteScheduleListener.onReceiveSchedule((indexA * 400 / writeBytes.Length));
+                    mOnReceiveWriteScheduleListener.onReceiveSchedule(((indexA + 48) * 400 / writeBytes.Length));
                 }
                 startPage += 48;
             }

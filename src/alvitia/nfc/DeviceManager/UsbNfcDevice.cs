@@ -487,12 +487,13 @@ namespace alvitia.nfc.DeviceManager
                 bool[] isCmdRunSucFlag = new bool[1];
                 Semaphore semaphore = new Semaphore(0,1);
                 returnBytes[0] = null;
-                // The wait below uses DEVICE_NO_RESPONSE_TIME and not the timeout argument.
+                // The wait below uses the caller's timeout, as an update step can take longer than
+                // DEVICE_NO_RESPONSE_TIME.
                 base.requestOTA(data, new onReceiveGetOTAListenerAnonymousInnerClass(this, returnBytes, isCmdRunSucFlag, semaphore));
                 bool isRcvSam;
                 try
                 {
-                    isRcvSam = semaphore.WaitOne(DEVICE_NO_RESPONSE_TIME);
+                    isRcvSam = semaphore.WaitOne(timeout);
                 }
                 catch (Exception e)
                 {

@@ -76,7 +76,7 @@ namespace com.landelia.ixnovan.usbhiddemo
                 return null;
             }
             int val1 = 8;
-            int val2 = builder.ToString().IndexOf("D2");
+            int val2 = builder.ToString().IndexOf("D", val1);
             if (val1 < val2)
             {
                 String cardNum = builder.ToString().Substring(val1, val2 - val1);
