@@ -13,8 +13,7 @@ namespace alvitia.nfc.Card
 	public class Card
 	{
 		/// <summary>
-		/// Timeout for the blocking calls in this class. The Ultralight methods use a literal 200
-		/// rather than this constant.
+		/// Timeout for the blocking calls of the card classes.
 		/// </summary>
 		public const int CAR_NO_RESPONSE_TIME_MS = 200;
 		public const string CAR_NO_RESPONSE = "卡片超时无响应！";

@@ -48,7 +48,7 @@ namespace alvitia.nfc.Card
 		public virtual byte[] transceive(byte[] data)
 		{
 			// Uses a 200 ms default wait for the reply.
-			return this.transceive(data, 200);
+			return this.transceive(data, CAR_NO_RESPONSE_TIME_MS);
 		}
 
 		public virtual byte[] transceive(byte[] data, int timeout)

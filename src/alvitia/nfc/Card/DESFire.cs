@@ -55,7 +55,7 @@ namespace alvitia.nfc.Card
             bool waitresult = false;
             try
             {
-              waitresult = semaphore.WaitOne(200);
+              waitresult = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {

@@ -380,7 +380,7 @@ namespace alvitia.nfc.Card
             try
             {
                 // This is the timeout that turns a missing callback into a no-response error.
-                Rel = semaphore.WaitOne(200);
+                Rel = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -647,7 +647,7 @@ namespace alvitia.nfc.Card
             try
             {
                 // This is the same 200 ms limit as the blocking read.
-                Rel = semaphore.WaitOne(200);
+                Rel = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {

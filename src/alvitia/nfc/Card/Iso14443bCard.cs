@@ -96,7 +96,7 @@ namespace alvitia.nfc.Card
             bool ret;
             try
             {
-                ret = semaphore.WaitOne(200);
+                ret = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {

@@ -251,7 +251,7 @@ namespace alvitia.nfc.Card
             bool ret;
             try
             {
-                ret = semaphore.WaitOne(200);
+                ret = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -352,7 +352,7 @@ namespace alvitia.nfc.Card
             bool ret;
             try
             {
-                ret = semaphore.WaitOne(200);
+                ret = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -465,7 +465,7 @@ namespace alvitia.nfc.Card
             bool ret;
             try
             {
-                ret = semaphore.WaitOne(200);
+                ret = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -596,7 +596,7 @@ namespace alvitia.nfc.Card
             bool ret;
             try
             {
-                ret = semaphore.WaitOne(200);
+                ret = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {

@@ -194,7 +194,7 @@ namespace alvitia.nfc.Card
             {
                 // WaitOne returns false after 200 ms without a Release. That is the only time
                 // limit, and it covers the whole request through its callback.
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -306,7 +306,7 @@ namespace alvitia.nfc.Card
             bool waitTimeOut;
             try
             {
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -454,7 +454,7 @@ namespace alvitia.nfc.Card
             bool waitTimeOut;
             try
             {
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -706,7 +706,7 @@ namespace alvitia.nfc.Card
             {
                 // The 200 ms limit covers the whole chain of reading the source block, building
                 // the value block and doing both write exchanges.
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -853,7 +853,7 @@ namespace alvitia.nfc.Card
             bool waitTimeOut;
             try
             {
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -985,7 +985,7 @@ namespace alvitia.nfc.Card
             try
             {
                 // The 200 ms limit covers the restore and the following transfer together.
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -1077,7 +1077,7 @@ namespace alvitia.nfc.Card
             bool waitTimeOut;
             try
             {
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -1185,7 +1185,7 @@ namespace alvitia.nfc.Card
             try
             {
                 // The 200 ms limit covers the read and the format check.
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -1294,7 +1294,7 @@ namespace alvitia.nfc.Card
             try
             {
                 // The 200 ms limit covers both write exchanges.
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
@@ -1393,7 +1393,7 @@ namespace alvitia.nfc.Card
             {
                 // The 200 ms limit covers a single raw exchange. Data is sent as given, with no
                 // command byte added.
-                waitTimeOut = semaphore.WaitOne(200);
+                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {

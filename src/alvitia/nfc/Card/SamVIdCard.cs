@@ -44,7 +44,7 @@ namespace alvitia.nfc.Card
                 {
                     // Waits at most 200 ms for the start-up data; past that the card counts as not
                     // answering.
-                    waitSuc = semaphore.WaitOne(200);
+                    waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
                 }
                 catch (Exception e)
                 {

@@ -81,10 +81,9 @@ namespace alvitia.nfc.Card
 				bool isSemaphore;
 				try
 				{
-					// The wait is hard-coded to 200 ms here, matching CAR_NO_RESPONSE_TIME_MS in
-					// Card. If the reply arrives later, the callback still writes into the arrays,
+					// If the reply arrives later, the callback still writes into the arrays,
 					// but no one reads them.
-					isSemaphore = semaphore.WaitOne(200);
+					isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 				}
 				catch (Exception e)
 				{
@@ -128,7 +127,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -180,7 +179,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -215,7 +214,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -254,7 +253,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -282,7 +281,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -321,7 +320,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -368,7 +367,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
@@ -408,7 +407,7 @@ namespace alvitia.nfc.Card
 			bool isSemaphore;
 			try
 			{
-				isSemaphore = semaphore.WaitOne(200);
+				isSemaphore = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
 			}
 			catch (Exception e)
 			{
