@@ -61,12 +61,9 @@ namespace alvitia.nfc.Card
 
 		public virtual bool close()
 		{
-			// returnBytes is set up here but never read. A close reports only success through the
-			// flag.
-			byte[][] returnBytes = new byte[][] { new byte[1] };
+			// A close reports only success through the flag.
 			bool[] isCmdRunSucFlag = new bool[1];
 			System.Threading.Semaphore semaphore = new System.Threading.Semaphore(0, 1);
-			returnBytes[0] = null;
 			close(new onReceiveCloseListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 			bool isSemaphore;
 			try

@@ -71,11 +71,6 @@ namespace alvitia.nfc.Card
         {
             // Set before the request so the reply callback, which reads this field, finds it.
             mOnReceiveReadListener = l;
-            byte[] blockCmdBytes = new byte[11];
-            blockCmdBytes[0] = 0x22;
-            blockCmdBytes[1] = 0x20;
-            System.Array.Copy(uid, 0, blockCmdBytes, 2, 8);
-            blockCmdBytes[10] = addr;
 
             // The uid from the base class addresses the card, so it must hold the 8-byte
             // identifier.

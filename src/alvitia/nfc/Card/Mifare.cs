@@ -1512,11 +1512,6 @@ namespace alvitia.nfc.Card
         }
 
         /// <summary>
-        /// No member shown here reads or writes this field.
-        /// </summary>
-        private long valueBuffer;
-
-        /// <summary>
         /// Data Conversion value
         /// </summary>
         /// <param name="valueByte">Data bytes to be converted</param>
@@ -1528,7 +1523,7 @@ namespace alvitia.nfc.Card
             // A null array or one shorter than four bytes reads as zero, which cannot be told
             // apart from a stored value of zero.
             if (valueByte == null || valueByte.Length < 4)
-                return (int)0;
+                return 0;
 
             // The first byte is the least significant, as in MIFARE value blocks. For example,
             // {0x02,0x01,0x00,0x00} gives 0x00000102, which is 258. {0xFF,0xFF,0xFF,0xFF} gives the

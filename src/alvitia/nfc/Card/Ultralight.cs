@@ -270,9 +270,7 @@ namespace alvitia.nfc.Card
 
 		public virtual bool longWriteSingle(byte startAddress, byte[] data)
 		{
-			// returnBytes is allocated but not used by this method. Only the success flag comes
-			// back from a long write.
-			byte[][] returnBytes = new byte[][] { new byte[1] };
+			// Only the success flag comes back from a long write.
 			bool[] isCmdRunSucFlag = new bool[1];
 			System.Threading.Semaphore semaphore = new System.Threading.Semaphore(0, 1);
 

@@ -172,14 +172,11 @@ namespace alvitia.nfc.DeviceManager
         /// <param name="n">开关次数</param>
         public virtual bool closeBeep(int onDelayMs, int offDelayMs, int n)
         {
-            byte[][] commandBytes = new byte[][] {new byte[1]};
             bool[] isCmdRunSucFlag = new bool[1];
 			Semaphore semaphore = new Semaphore(0, 1);
-            commandBytes[0] = null;
             // Uses the same request as openBeep, with on time, off time and count all set to 0.
-            // Convert.ToByte(0 & 0xff) is simply 0. The onDelayMs, offDelayMs and n arguments are
-            // not forwarded.
-            base.requestOpenBeep(Convert.ToByte(0 & 0xff), Convert.ToByte(0 & 0xff), Convert.ToByte(0 & 0xff), new onReceiveOpenBeepCmdListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
+            // The onDelayMs, offDelayMs and n arguments are not forwarded.
+            base.requestOpenBeep(0, 0, 0, new onReceiveOpenBeepCmdListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
             bool isRcvSam;
             try
             {
@@ -236,10 +233,8 @@ namespace alvitia.nfc.DeviceManager
         /// <param name="n">开关次数</param>
         public virtual bool openBeep(int onDelayMs, int offDelayMs, int n)
         {
-            byte[][] commandBytes = new byte[][] {new byte[1]};
             bool[] isCmdRunSucFlag = new bool[1];
 			Semaphore semaphore = new Semaphore(0, 1);
-            commandBytes[0] = null;
             // The timing arguments are passed through unchanged, and the device interprets their
             // units.
             base.requestOpenBeep(onDelayMs, offDelayMs, n, new onReceiveOpenBeepCmdListenerAnonymousInnerClass2(this, isCmdRunSucFlag, semaphore));
@@ -297,15 +292,13 @@ namespace alvitia.nfc.DeviceManager
         /// <param name="bytCardType">自动寻到的卡类型 0：不限类型 1：只寻MifareOne类型 2：只寻非MifareOne类型</param>
         public virtual bool startAutoSearchCard(byte delayMs, byte bytCardType)
         {
-            byte[][] commandBytes = new byte[][] {new byte[1]};
             bool[] isCmdRunSucFlag = new bool[1];
 			Semaphore semaphore = new Semaphore(0, 1);
-            commandBytes[0] = null;
-            // delayMs is masked to 0–255 and then divided by 10 with integer division. For
-            // example, 50 becomes 5, 55 also becomes 5, and any value below 10 becomes 0.
+            // delayMs is divided by 10 with integer division. For example, 50 becomes 5, 55 also
+            // becomes 5, and any value below 10 becomes 0.
             // bytCardType is passed unchanged: 0 means any card, 1 means MifareOne only, 2 means
             // non-MifareOne only.
-            base.requestRfmAutoSearchCard(true, Convert.ToByte(Convert.ToInt32(delayMs & 0xff) / 10), bytCardType, new onReceiveAutoSearchCardListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
+            base.requestRfmAutoSearchCard(true, (byte)(delayMs / 10), bytCardType, new onReceiveAutoSearchCardListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
             bool isRcvSam;
             try
             {
@@ -358,13 +351,11 @@ namespace alvitia.nfc.DeviceManager
         /// </summary>
         public virtual bool stoptAutoSearchCard()
         {
-            byte[][] commandBytes = new byte[][] {new byte[1]};
             bool[] isCmdRunSucFlag = new bool[1];
 			Semaphore semaphore = new Semaphore(0, 1);
-            commandBytes[0] = null;
             // Uses the same auto-search request as startAutoSearchCard with the first argument set
             // to false. The delay is fixed at 100 and the card type at 0.
-            base.requestRfmAutoSearchCard(false, Convert.ToByte(100 & 0xff), Convert.ToByte(0 & 0xff), new onReceiveAutoSearchCardListenerAnonymousInnerClass2(this, isCmdRunSucFlag, semaphore));
+            base.requestRfmAutoSearchCard(false, 100, 0, new onReceiveAutoSearchCardListenerAnonymousInnerClass2(this, isCmdRunSucFlag, semaphore));
             bool isRcvSam;
             try
             {
@@ -417,10 +408,8 @@ namespace alvitia.nfc.DeviceManager
         /// </summary>
         public virtual bool closeRf()
         {
-            byte[][] commandBytes = new byte[][] {new byte[1]};
             bool[] isCmdRunSucFlag = new bool[1];
 			Semaphore semaphore = new Semaphore(0, 1);
-            commandBytes[0] = null;
             base.requestRfmClose(new onReceiveRfmCloseListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
             bool isRcvSam;
             try
@@ -560,10 +549,8 @@ namespace alvitia.nfc.DeviceManager
         /// <param name="idCardDataBytes">信息数据</param>
         public virtual bool sendIDCardDataToDevice(byte[] idCardDataBytes)
         {
-            byte[][] commandBytes = new byte[][] {new byte[1]};
             bool[] isCmdRunSucFlag = new bool[1];
 			Semaphore semaphore = new Semaphore(0, 1);
-            commandBytes[0] = null;
             // The ID-card bytes are handed over as given, and the reply carries only a success
             // flag.
             base.sendPacp(idCardDataBytes, new onReceivePcapListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
