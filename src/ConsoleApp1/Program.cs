@@ -282,12 +282,11 @@ namespace ConsoleApp1
                 {
                     Log.d(TAG, "Activity接收到激活卡片回调：UID->" + StringTool.byteHexToSting(bytCardSn) + " ATS->" + StringTool.byteHexToSting(bytCarATS));
 
-                    int cardTypeTemp =cardType;
                     new Thread(() => {
                         try
                         {
                             //读卡 & 对读到的卡进行操作
-                            bool isOK = readWriteCardDemo(cardTypeTemp);
+                            bool isOK = readWriteCardDemo(cardType);
                             if (isOK)
                             {
                                 //蜂鸣表示本次操作成功

@@ -88,12 +88,9 @@ namespace alvitia.nfc.Card
             {
                 byte[] part1 = new byte[] {FeliCa.PHAL_FELICA_CMD_REQUEST_SERVICE, bTxNumServices};
 
-                byte txNumServicesTemp = bTxNumServices;
-                byte[] txServiceListTemp = pTxServiceList;
-
                 deviceManager.requestRfmFelicaCmd(PH_EXCHANGE_BUFFER_FIRST, bTxNumServices, part1,
-                    new onReceiveRfmFelicaCmdListenerAnonymousInnerClass2(this, txNumServicesTemp,
-                        txServiceListTemp));
+                    new onReceiveRfmFelicaCmdListenerAnonymousInnerClass2(this, bTxNumServices,
+                        pTxServiceList));
             }
         }
 
@@ -126,16 +123,12 @@ namespace alvitia.nfc.Card
             {
                 byte[] part3 = new byte[] {PHAL_FELICA_CMD_READ, bNumServices};
 
-                byte txNumBlocksTemp = bTxNumBlocks;
-                byte[] serviceListTemp = pServiceList;
-                byte[] blockListTemp = pBlockList;
-
                 // The first frame opens the exchange buffer. Each later frame is sent from the
                 // callback of the one before it, so the frames keep their order and any failure
                 // stops the chain.
                 deviceManager.requestRfmFelicaCmd(PH_EXCHANGE_BUFFER_FIRST, bTxNumBlocks, part3,
-                    new onReceiveRfmFelicaCmdListenerAnonymousInnerClass4(this, txNumBlocksTemp, serviceListTemp,
-                        blockListTemp));
+                    new onReceiveRfmFelicaCmdListenerAnonymousInnerClass4(this, bTxNumBlocks, pServiceList,
+                        pBlockList));
             }
         }
 
@@ -462,15 +455,11 @@ namespace alvitia.nfc.Card
 
             byte[] part3 = new byte[] {PHAL_FELICA_CMD_WRITE, bNumServices};
 
-            byte numBlocksTemp = bNumBlocks;
-            byte[] serviceListTemp = pServiceList;
-            byte[] blockListTemp = pBlockList;
-            byte[] blockDataTemp = pBlockData;
             // The first frame opens the buffer, and each callback sends the next frame only if the
             // previous one succeeded.
             deviceManager.requestRfmFelicaCmd(PH_EXCHANGE_BUFFER_FIRST, bNumBlocks, part3,
-                new onReceiveRfmFelicaCmdListenerAnonymousInnerClass8(this, numBlocksTemp, serviceListTemp, blockListTemp,
-                    blockDataTemp));
+                new onReceiveRfmFelicaCmdListenerAnonymousInnerClass8(this, bNumBlocks, pServiceList, pBlockList,
+                    pBlockData));
         }
 
         /// <summary>

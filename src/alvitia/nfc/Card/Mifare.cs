@@ -373,8 +373,7 @@ namespace alvitia.nfc.Card
             // Only the command and block number go in the first frame, and the data follows in a
             // separate exchange.
             byte[] sendData = new byte[] { PHAL_MFC_CMD_WRITE, blockNo };
-            byte[] blockDataTemp = blockData;
-            dataExchange(sendData, new onReceiveDataExchangeListenerAnonymousInnerClass2(this, blockDataTemp));
+            dataExchange(sendData, new onReceiveDataExchangeListenerAnonymousInnerClass2(this, blockData));
         }
 
         private class onReceiveDataExchangeListenerAnonymousInnerClass2 : onReceiveDataExchangeListener
@@ -604,12 +603,9 @@ namespace alvitia.nfc.Card
         {
             this.mOnReceiveIncrementTransferListener = listener;
 
-            byte dstBlockNoTemp = bDstBlockNo;
-            byte[] pValueTemp = pValue;
-
             // The source block is read first so that its current value can be checked and used for
             // the new total.
-            read(bSrcBlockNo, new onReceiveReadListenerAnonymousInnerClass2(this, dstBlockNoTemp, pValueTemp));
+            read(bSrcBlockNo, new onReceiveReadListenerAnonymousInnerClass2(this, bDstBlockNo, pValue));
         }
 
         private class onReceiveReadListenerAnonymousInnerClass2 : onReceiveReadListener
@@ -761,12 +757,9 @@ namespace alvitia.nfc.Card
         {
             this.mOnReceiveDecrementTransferListener = listener;
 
-            byte dstBlockNoTemp = bDstBlockNo;
-            byte[] pValueTemp = pValue;
-
             // The source block is read first so that its current value can be checked and used for
             // the new total.
-            read(bSrcBlockNo, new onReceiveReadListenerAnonymousInnerClass3(this, dstBlockNoTemp, pValueTemp));
+            read(bSrcBlockNo, new onReceiveReadListenerAnonymousInnerClass3(this, bDstBlockNo, pValue));
         }
 
         private class onReceiveReadListenerAnonymousInnerClass3 : onReceiveReadListener
@@ -905,11 +898,9 @@ namespace alvitia.nfc.Card
         {
             this.mOnReceiveRestoreTransferListener = listener;
 
-            byte dstBlockNoTemp = bDstBlockNo;
-
             // The transfer to the destination runs only after restore reports success through this
             // listener.
-            restore(bSrcBlockNo, new onReceiveRestoreListenerAnonymousInnerClass(this, dstBlockNoTemp));
+            restore(bSrcBlockNo, new onReceiveRestoreListenerAnonymousInnerClass(this, bDstBlockNo));
         }
 
         private class onReceiveRestoreListenerAnonymousInnerClass : onReceiveRestoreListener

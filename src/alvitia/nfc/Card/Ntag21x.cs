@@ -98,13 +98,12 @@ namespace alvitia.nfc.Card{
             // this call.
             mOnReceiveLongWrite = listener;
             byte[] writeBytesTemp = writeBytes;
-            byte startAddressTemp = startAddress;
             // Each call starts its own thread. Only CardNoResponseException becomes a callback.
             // Any other exception is not passed to the listener.
             Thread thread = new Thread(() => {
                 try
                 {
-                    bool b = longWrite(startAddressTemp, writeBytesTemp);
+                    bool b = longWrite(startAddress, writeBytesTemp);
                     if (b)
                     {
                         if (mOnReceiveLongWrite != null)
@@ -285,12 +284,10 @@ namespace alvitia.nfc.Card{
         public virtual void longRead(byte startAddress, byte endAddress, onReceiveLongReadListener listener)
         {
             mOnReceiveLongReadListener = listener;
-            byte startAddressTemp = startAddress;
-            byte endAddressTemp = endAddress;
             Thread thread = new Thread(() => {
                 try
                 {
-                    byte[] b = longRead(startAddressTemp, endAddressTemp);
+                    byte[] b = longRead(startAddress, endAddress);
                     if (mOnReceiveLongReadListener != null)
                     {
                         mOnReceiveLongReadListener.onReceiveLongRead(true, b);
@@ -422,11 +419,10 @@ namespace alvitia.nfc.Card{
             // Success, ERR_WRITE_FAIL or an exception message reach the listener in the same way
             // as longWrite.
             mOnReceiveNdefTextWriteListener = listener;
-            String textTemp = text;
             Thread thread = new Thread(() => {
                 try
                 {
-                    bool b = NdefTextWrite(textTemp);
+                    bool b = NdefTextWrite(text);
                     if (b)
                     {
                         if (mOnReceiveNdefTextWriteListener != null)
