@@ -38,7 +38,7 @@ namespace ConsoleApp1
                 //读卡各种类型的卡
                 switch (cardType)
                 {
-                    case 1:
+                    case UsbNfcDevice.CARD_TYPE_ISO4443_A:
                         CpuCard cpuCard = (CpuCard)usbNfcDevice.getCard();
                         if (cpuCard != null)
                         {
@@ -114,28 +114,28 @@ namespace ConsoleApp1
                 }
             }
                         break;
-                    case 3:
+                    case UsbNfcDevice.CARD_TYPE_FELICA:
                         FeliCa felica = (FeliCa)usbNfcDevice.getCard();
                         if (felica != null)
                         {
                 Log.d("寻到feliCa ->UID:" +felica.uidToString());
                         }
                         break;
-                    case 6:
+                    case UsbNfcDevice.CARD_TYPE_ULTRALIGHT:
                         Ntag21x ultralightCard = (Ntag21x)usbNfcDevice.getCard();
                         if (ultralightCard != null)
                         {
                             Log.d("寻到Ultralight卡 ->UID:" + ultralightCard.uidToString());
                         }
                         break;
-                    case 4:
+                    case UsbNfcDevice.CARD_TYPE_MIFARE:
                         Mifare mifareCard = (Mifare)usbNfcDevice.getCard();
                         if (mifareCard != null)
                         {
                             Log.d("寻到Mifare卡->UID:" + mifareCard.uidToString());
                         }
                         break;
-                    case 5:
+                    case UsbNfcDevice.CARD_TYPE_ISO15693:
                         Iso15693Card iso15693Card = (Iso15693Card)usbNfcDevice.getCard();
                         if (iso15693Card != null)
                         {
@@ -181,7 +181,7 @@ namespace ConsoleApp1
                     }
                 }
                         break;
-                    case 7:
+                    case UsbNfcDevice.CARD_TYPE_DESFire:
                         DESFire desfireCard = (DESFire)usbNfcDevice.getCard();
                         if (desfireCard != null)
                         {
@@ -203,7 +203,7 @@ namespace ConsoleApp1
                             }
                         }
                         break;
-                    case 10:
+                    case UsbNfcDevice.CARD_TYPE_T1T:
                         Topaz topaz = (Topaz)usbNfcDevice.getCard();
                         if (topaz != null)
                         {
