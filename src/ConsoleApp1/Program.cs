@@ -69,7 +69,7 @@ namespace ConsoleApp1
                                     }
 
                                     returnBytes = cpuCard.transceive(FinancialCard.CardNumberCmdBytes);
-                                    String cardNumber = FinancialCard.extractCardNumberFromeRturnBytes(returnBytes);
+                                    String cardNumber = FinancialCard.extractCardNumberFromReturnBytes(returnBytes);
                                     if (cardNumber == null)
                                     {
                                         Log.d("未知CPU卡！");
@@ -82,7 +82,7 @@ namespace ConsoleApp1
                                     {
                                         returnBytes =
                                             cpuCard.transceive(FinancialCard.getTradingRecordCmdBytes(i));
-                                String detail=FinancialCard.extractTradingRecordFromeRturnBytes(returnBytes);
+                                String detail=FinancialCard.extractTradingRecordFromReturnBytes(returnBytes);
                                 Log.d(detail);
                                     }
                         }

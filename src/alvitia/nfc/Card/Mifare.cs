@@ -189,19 +189,19 @@ namespace alvitia.nfc.Card
 
             authenticate(bBlockNo, bKeyType, pKey, new onReceiveAuthenticateListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
                 // WaitOne returns false after 200 ms without a Release. That is the only time
                 // limit, and it covers the whole request through its callback.
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -303,17 +303,17 @@ namespace alvitia.nfc.Card
             returnBytes[0] = null;
             read(addr, new onReceiveReadListenerAnonymousInnerClass(this, returnBytes, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -450,17 +450,17 @@ namespace alvitia.nfc.Card
 
             write(addr, writeData, new onReceiveWriteListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -634,22 +634,22 @@ namespace alvitia.nfc.Card
                 }
                 // Both values are masked to 0..0xFFFFFFFF so the sum is done on unsigned 32-bit
                 // amounts in a long and cannot overflow the long. For example, 10 + 5 = 15.
-                long temp = outerInstance.getValue(returnBytes) & 0xFFFFFFFFL;
-                long vTemp = outerInstance.getValue(pValueTemp) & 0xFFFFFFFFL;
+                long value = outerInstance.getValue(returnBytes) & 0xFFFFFFFFL;
+                long amount = outerInstance.getValue(pValueTemp) & 0xFFFFFFFFL;
 
                 // A sum above 0xFFFFFFFF wraps into 32 bits, as the card's own increment does.
-                if (temp + vTemp > 0xFFFFFFFFL)
+                if (value + amount > 0xFFFFFFFFL)
                 {
-                    temp = temp + vTemp - 0x100000000L;
+                    value = value + amount - 0x100000000L;
                 }
                 else
                 {
-                    temp += vTemp;
+                    value += amount;
                 }
-                byte[] returnBytesTemp = outerInstance.getValueBytes(temp);
+                byte[] valueBytes = outerInstance.getValueBytes(value);
                 // The new block is built with the destination block number as its address byte, so
                 // the source block's address byte is not carried over.
-                byte[] block = outerInstance.createValueBlock(returnBytesTemp, dstBlockNoTemp);
+                byte[] block = outerInstance.createValueBlock(valueBytes, dstBlockNoTemp);
                 // This write goes through dataExchange, which replaces
                 // mOnReceiveDataExchangeListener. The read that started this chain has already
                 // delivered its result, so nothing is lost.
@@ -697,19 +697,19 @@ namespace alvitia.nfc.Card
 
             incrementTransfer(bSrcBlockNo, bDstBlockNo, pValue, new onReceiveIncrementTransferListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
                 // The 200 ms limit covers the whole chain of reading the source block, building
                 // the value block and doing both write exchanges.
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -787,20 +787,20 @@ namespace alvitia.nfc.Card
                     return;
                 }
                 // The values are masked as in incrementTransfer. For example, 10 - 3 = 7.
-                long temp = outerInstance.getValue(returnBytes) & 0xFFFFFFFFL;
-                long vTemp = outerInstance.getValue(pValueTemp) & 0xFFFFFFFFL;
+                long value = outerInstance.getValue(returnBytes) & 0xFFFFFFFFL;
+                long amount = outerInstance.getValue(pValueTemp) & 0xFFFFFFFFL;
 
                 // A negative difference wraps into 32 bits. For example, 3 - 10 gives 0xFFFFFFF9.
-                if (temp - vTemp < 0)
+                if (value - amount < 0)
                 {
-                    temp = 0x100000000L + (temp - vTemp);
+                    value = 0x100000000L + (value - amount);
                 }
                 else
                 {
-                    temp -= vTemp;
+                    value -= amount;
                 }
-                byte[] returnBytesTemp = outerInstance.getValueBytes(temp);
-                byte[] block = outerInstance.createValueBlock(returnBytesTemp, dstBlockNoTemp);
+                byte[] valueBytes = outerInstance.getValueBytes(value);
+                byte[] block = outerInstance.createValueBlock(valueBytes, dstBlockNoTemp);
                 outerInstance.write(dstBlockNoTemp, block, new onReceiveWriteListenerAnonymousInnerClass3(this, isSuc));
             }
 
@@ -843,17 +843,17 @@ namespace alvitia.nfc.Card
             // The 200 ms limit covers the read and both write exchanges together.
             decrementTransfer(bSrcBlockNo, bDstBlockNo, pValue, new onReceiveDecrementTransferListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -972,18 +972,18 @@ namespace alvitia.nfc.Card
 
             restoreTransfer(bSrcBlockNo, bDstBlockNo, new onReceiveRestoreTransferListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
                 // The 200 ms limit covers the restore and the following transfer together.
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -1065,17 +1065,17 @@ namespace alvitia.nfc.Card
 
             personalizeUid(bUidType, new onReceivePersonalizeUidListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -1172,18 +1172,18 @@ namespace alvitia.nfc.Card
 
             readValue(addr, new onReceiveReadValueListenerAnonymousInnerClass(this, returnBytes, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
                 // The 200 ms limit covers the read and the format check.
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -1281,18 +1281,18 @@ namespace alvitia.nfc.Card
 
             writeValue(bBlockNo, pValue, pAddrData, new onReceiveWriteValueListenerAnonymousInnerClass(this, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
                 // The 200 ms limit covers both write exchanges.
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
@@ -1379,19 +1379,19 @@ namespace alvitia.nfc.Card
 
             dataExchange(data, new onReceiveDataExchangeListenerAnonymousInnerClass6(this, returnBytes, isCmdRunSucFlag, semaphore));
 
-            bool waitTimeOut;
+            bool waitSuc;
             try
             {
                 // The 200 ms limit covers a single raw exchange. Data is sent as given, with no
                 // command byte added.
-                waitTimeOut = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
+                waitSuc = semaphore.WaitOne(CAR_NO_RESPONSE_TIME_MS);
             }
             catch (Exception e)
             {
                 alvitia.DKLog.Log.e(e.StackTrace);
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }
-            if (!waitTimeOut)
+            if (!waitSuc)
             {//if the wait times out (200ms), it will throw CardNoResponseException.
                 throw new alvitia.nfc.DKException.CardNoResponseException(CAR_NO_RESPONSE);
             }

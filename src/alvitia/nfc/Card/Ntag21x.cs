@@ -321,7 +321,7 @@ namespace alvitia.nfc.Card{
             }
             // Four bytes per page, both ends included. Example: pages 4 to 10 give 7 pages, 28
             // bytes.
-            byte[] retDate = new byte[((endAddress & 0xFF) - (startAddress & 0xFF) + 1) * 4];
+            byte[] retData = new byte[((endAddress & 0xFF) - (startAddress & 0xFF) + 1) * 4];
 
             int retIndex = 0;
             int currStartAddress = startAddress & 0xFF;
@@ -336,7 +336,7 @@ namespace alvitia.nfc.Card{
                     // Copies the returned length while retIndex advances a fixed 192. The buffer
                     // only lines up if each chunk returns 192 bytes.
                     byte[] tempBytes = longReadSingle((byte)currStartAddress, 48);
-                    Array.Copy(tempBytes, 0, retDate, retIndex, tempBytes.Length);
+                    Array.Copy(tempBytes, 0, retData, retIndex, tempBytes.Length);
                     retIndex += 192;
                     currStartAddress = ((currEndAddress & 0xFF) + 1);
                     currEndAddress = currEndAddress + 48;
@@ -348,9 +348,9 @@ namespace alvitia.nfc.Card{
             {
                 byte[] tempBytes = longReadSingle((byte)(currStartAddress & 0xFF), rem);
                 // Copies only rem * 4 bytes of the tail reply.
-                Array.Copy(tempBytes, 0, retDate, retIndex, rem * 4);
+                Array.Copy(tempBytes, 0, retData, retIndex, rem * 4);
             }
-            return retDate;
+            return retData;
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace alvitia.nfc.Card{
             {
                 throw new CardNoResponseException("Start Address must be smaller than end Address");
             }
-            byte[] retDate = new byte[((endAddress & 0xFF) - (startAddress & 0xFF) + 1) * 4];
+            byte[] retData = new byte[((endAddress & 0xFF) - (startAddress & 0xFF) + 1) * 4];
 
             int retIndex = 0;
             int currStartAddress = startAddress & 0xFF;
@@ -376,7 +376,7 @@ namespace alvitia.nfc.Card{
                 while (!(currEndAddress > (endAddress & 0xFF)))
                 {
                     byte[] tempBytes = longReadSingle((byte)currStartAddress, 48);
-                    Array.Copy(tempBytes, 0, retDate, retIndex, tempBytes.Length);
+                    Array.Copy(tempBytes, 0, retData, retIndex, tempBytes.Length);
                     retIndex += 192;
                     currStartAddress = ((currEndAddress & 0xFF) + 1);
                     currEndAddress = currEndAddress + 48;
@@ -384,9 +384,9 @@ namespace alvitia.nfc.Card{
                     {
                         // Mid-way percentages are sent only while data remains. The final 100 is
                         // sent once after the tail read.
-                        if (retIndex != 0 && retIndex < retDate.Length)
+                        if (retIndex != 0 && retIndex < retData.Length)
                         {
-                            mOnReceiveReadScheduleListener.onReceiveSchedule((retIndex * 100 / retDate.Length));
+                            mOnReceiveReadScheduleListener.onReceiveSchedule((retIndex * 100 / retData.Length));
                         }
                     }
                 }
@@ -395,14 +395,14 @@ namespace alvitia.nfc.Card{
             if (rem != 0)
             {
                 byte[] tempBytes = longReadSingle((byte)(currStartAddress & 0xFF), rem);
-                Array.Copy(tempBytes, 0, retDate, retIndex, rem * 4);
+                Array.Copy(tempBytes, 0, retData, retIndex, rem * 4);
             }
             // Reached only when no read threw, so 100 always means the whole range was read.
             if (mOnReceiveReadScheduleListener != null)
             {
                 mOnReceiveReadScheduleListener.onReceiveSchedule(100);
             }
-            return retDate;
+            return retData;
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ namespace alvitia.nfc.Card{
 
         public interface onReceiveNdefTextReadListener
         {
-            void onReceiveNdefTextRead(String eer, String returnString);
+            void onReceiveNdefTextRead(String error, String returnString);
         }
 
         public interface onReceiveNdefTextWriteListener

@@ -111,12 +111,12 @@ namespace alvitia.nfc.Card
                 if (data == null || data.Length == 0)
                     throw new CardNoResponseException("数据不能为null");
 
-                byte[][] samVInitData = new byte[][] { new byte[1] };
+                byte[][] returnBytes = new byte[][] { new byte[1] };
                 bool[] isCmdRunSucFlag = new bool[] { false };
                 Semaphore semaphore = new Semaphore(0, 1);
 
-                samVInitData[0] = null;
-                mDeviceManager.requestSamVDataExchange(data, new onReceiveGetSamVApduListenerAnonymousInnerClass(this, samVInitData, isCmdRunSucFlag, semaphore)
+                returnBytes[0] = null;
+                mDeviceManager.requestSamVDataExchange(data, new onReceiveGetSamVApduListenerAnonymousInnerClass(this, returnBytes, isCmdRunSucFlag, semaphore)
                     );
 
                 bool waitSuc = false;
@@ -136,7 +136,7 @@ namespace alvitia.nfc.Card
                     throw new CardNoResponseException(CAR_NO_RESPONSE);
                 if (!isCmdRunSucFlag[0])
                     throw new CardNoResponseException("读取身份证数据失败，请不要移动身份证");
-                return samVInitData[0];
+                return returnBytes[0];
             }
         }
 

@@ -38,7 +38,7 @@ namespace com.landelia.ixnovan.usbhiddemo
 
 
 
-        public static string extractTradingRecordFromeRturnBytes(byte[] returnBytes)
+        public static string extractTradingRecordFromReturnBytes(byte[] returnBytes)
         {
             if (returnBytes.Length > 42 && returnBytes[returnBytes.Length - 2] == (byte)0x90)
             {
@@ -63,7 +63,7 @@ namespace com.landelia.ixnovan.usbhiddemo
         }
 
 
-        public static String extractCardNumberFromeRturnBytes(byte[] returnBytes)
+        public static String extractCardNumberFromReturnBytes(byte[] returnBytes)
         {
             StringBuilder builder = new StringBuilder();
             foreach (byte b in returnBytes)
@@ -75,11 +75,11 @@ namespace com.landelia.ixnovan.usbhiddemo
             {
                 return null;
             }
-            int val1 = 8;
-            int val2 = builder.ToString().IndexOf("D", val1);
-            if (val1 < val2)
+            int numberStart = 8;
+            int numberEnd = builder.ToString().IndexOf("D", numberStart);
+            if (numberStart < numberEnd)
             {
-                String cardNum = builder.ToString().Substring(val1, val2 - val1);
+                String cardNum = builder.ToString().Substring(numberStart, numberEnd - numberStart);
                 return cardNum.Replace("F", "");
 
             }

@@ -62,23 +62,23 @@ namespace com.landelia.ixnovan.usbhiddemo
                 //交易金额5、6、7、8字节
                 long transactionMoney = ((long)(bytes[5] & (byte)0xff) << 24) | ((long)(bytes[6] & (byte)0xff) << 16)
                         | ((long)(bytes[7] & (byte)0xff) << 8) | (long)(bytes[8] & (byte)0xff);
-                String mString = "";
+                String transTypeString = "";
 
                 //交易类型9
                 if (bytes[9] == 0x06 || bytes[9] == 0x09)
                 {
-                    mString = "扣款";
+                    transTypeString = "扣款";
                 }
                 else
                 {
-                    mString = "充值";
+                    transTypeString = "充值";
                 }
                 //交易日期16 17 18 19
                 //交易时间20 21 22
 
                 sBuilder.Append(String.Format("{0:x2}{1:x2}.{2:x2}.{3:x2} {4:x2}:{5:x2}:{6:x2} {7} {8:D}.{9:D2} 元",
                             bytes[16], bytes[17], bytes[18], bytes[19], bytes[20], bytes[21], bytes[22],
-                            mString, transactionMoney / 100, transactionMoney % 100));
+                            transTypeString, transactionMoney / 100, transactionMoney % 100));
 
                 return sBuilder.ToString();
 
