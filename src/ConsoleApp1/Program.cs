@@ -189,7 +189,7 @@ namespace ConsoleApp1
                             try
                             {
                                 /**发送获取随机数APDU命令*/
-                        byte[] cmdBytes = new byte[] { 0x00, (byte)0x84, 0x00, 0x00, 0x08 };
+                        byte[] cmdBytes = new byte[] { 0x00, 0x84, 0x00, 0x00, 0x08 };
                         Log.d("发送获取随机数APDU命令：0084000008");
                                 //获取返回值
                                 byte[] returnBytes = desfireCard.transceive(cmdBytes);

@@ -244,15 +244,15 @@ namespace alvitia.nfc.Card
         /// These are sent as the first byte of the frame passed to dataExchange, followed by the
         /// block number.
         /// </summary>
-        public static readonly byte PHAL_MFC_CMD_RESTORE = (byte)0xC2;
-        public static readonly byte PHAL_MFC_CMD_INCREMENT = (byte)0xC1;
-        public static readonly byte PHAL_MFC_CMD_DECREMENT = (byte)0xC0;
-        public static readonly byte PHAL_MFC_CMD_TRANSFER = (byte)0xB0;
-        public static readonly byte PHAL_MFC_CMD_READ = (byte)0x30;
-        public static readonly byte PHAL_MFC_CMD_WRITE = (byte)0xA0;
-        public static readonly byte PHAL_MFC_CMD_AUTHA = (byte)0x60;
-        public static readonly byte PHAL_MFC_CMD_AUTHB = (byte)0x61;
-        public static readonly byte PHAL_MFC_CMD_PERSOUID = (byte)0x40;
+        public static readonly byte PHAL_MFC_CMD_RESTORE = 0xC2;
+        public static readonly byte PHAL_MFC_CMD_INCREMENT = 0xC1;
+        public static readonly byte PHAL_MFC_CMD_DECREMENT = 0xC0;
+        public static readonly byte PHAL_MFC_CMD_TRANSFER = 0xB0;
+        public static readonly byte PHAL_MFC_CMD_READ = 0x30;
+        public static readonly byte PHAL_MFC_CMD_WRITE = 0xA0;
+        public static readonly byte PHAL_MFC_CMD_AUTHA = 0x60;
+        public static readonly byte PHAL_MFC_CMD_AUTHB = 0x61;
+        public static readonly byte PHAL_MFC_CMD_PERSOUID = 0x40;
 
         /// <summary>
         /// Read block data
@@ -1484,21 +1484,21 @@ namespace alvitia.nfc.Card
             block[1] = pValue[1];
             block[2] = pValue[2];
             block[3] = pValue[3];
-            // The inner & 0xFF widens the byte to an int, ~ inverts it, and the cast keeps the low
-            // 8 bits. For example, 0x0F becomes 0xF0.
-            block[4] = (byte)~((pValue[0] & 0xFF) & 0xFF);
-            block[5] = (byte)~((pValue[1] & 0xFF) & 0xFF);
-            block[6] = (byte)~((pValue[2] & 0xFF) & 0xFF);
-            block[7] = (byte)~((pValue[3] & 0xFF) & 0xFF);
+            // ~ inverts the byte widened to an int, and the cast keeps the low 8 bits. For example,
+            // 0x0F becomes 0xF0.
+            block[4] = (byte)~pValue[0];
+            block[5] = (byte)~pValue[1];
+            block[6] = (byte)~pValue[2];
+            block[7] = (byte)~pValue[3];
             block[8] = pValue[0];
             block[9] = pValue[1];
             block[10] = pValue[2];
             block[11] = pValue[3];
             block[12] = bAddrData;
             // The inverted address byte goes in positions 13 and 15, as the format check requires.
-            block[13] = (byte)~((bAddrData & 0xFF) & 0xFF);
+            block[13] = (byte)~bAddrData;
             block[14] = bAddrData;
-            block[15] = (byte)~((bAddrData & 0xFF) & 0xFF);
+            block[15] = (byte)~bAddrData;
             return block;
         }
 
@@ -1519,7 +1519,7 @@ namespace alvitia.nfc.Card
             // The first byte is the least significant, as in MIFARE value blocks. For example,
             // {0x02,0x01,0x00,0x00} gives 0x00000102, which is 258. {0xFF,0xFF,0xFF,0xFF} gives the
             // int -1, so callers mask the result with 0xFFFFFFFFL to read it as 4294967295.
-            value = ((valueByte[3] & 0xFF) << 24 | (valueByte[2] & 0xFF) << 16 | (valueByte[1] & 0xFF) << 8 | (valueByte[0] & 0xFF) & 0xFF);
+            value = ((valueByte[3] & 0xFF) << 24 | (valueByte[2] & 0xFF) << 16 | (valueByte[1] & 0xFF) << 8 | (valueByte[0] & 0xFF));
 
             return value;
         }
@@ -1534,10 +1534,10 @@ namespace alvitia.nfc.Card
             // Only the low 32 bits of value are kept, least significant byte first, matching the
             // order getValue reads. For example, 258 gives {0x02,0x01,0x00,0x00}.
             return new byte[] {
-            (byte)((value & 0x000000FF) & 0xFF),
-            (byte)(((value & 0x0000FF00) >> 8) & 0xFF),
-            (byte)(((value & 0x00FF0000) >> 16) & 0xFF),
-            (byte)(((value & 0xFF000000) >> 24) & 0xFF)
+            (byte)value,
+            (byte)(value >> 8),
+            (byte)(value >> 16),
+            (byte)(value >> 24)
         };
         }
     }

@@ -38,12 +38,12 @@ namespace alvitia.nfc.Card
 		/// First byte of each command frame sent through requestRfmUltralightCmd. The bytes that
 		/// follow each one are built in the matching method.
 		/// </summary>
-		internal static readonly byte UL_GET_VERSION_CMD = (byte)0x60;
-		internal static readonly byte UL_READ_CMD = (byte)0x30;
-		internal static readonly byte UL_FAST_READ_CMD = (byte)0x3A;
-		internal static readonly byte UL_WRITE_CMD = (byte)0xA2;
-		internal static readonly byte UL_READ_CNT_CMD = (byte)0x39;
-		internal static readonly byte UL_PWD_AUTH_CMD = (byte)0x1B;
+		internal static readonly byte UL_GET_VERSION_CMD = 0x60;
+		internal static readonly byte UL_READ_CMD = 0x30;
+		internal static readonly byte UL_FAST_READ_CMD = 0x3A;
+		internal static readonly byte UL_WRITE_CMD = 0xA2;
+		internal static readonly byte UL_READ_CNT_CMD = 0x39;
+		internal static readonly byte UL_PWD_AUTH_CMD = 0x1B;
 
 		public Ultralight(alvitia.nfc.DeviceManager.DeviceManager deviceManager) : base(deviceManager)
 		{
@@ -300,7 +300,7 @@ namespace alvitia.nfc.Card
 			mOnReceiveReadCntListener = listener;
 			// The frame is the counter command followed by the fixed argument 2. The caller cannot
 			// choose another counter.
-			byte[] bytCmd = new byte[] { UL_READ_CNT_CMD, (byte)2 };
+			byte[] bytCmd = new byte[] { UL_READ_CNT_CMD, 2 };
 			deviceManager.requestRfmUltralightCmd(bytCmd, new onReceiveRfmUltralightCmdListenerAnonymousInnerClass5(this));
 		}
 

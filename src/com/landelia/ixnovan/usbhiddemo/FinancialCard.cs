@@ -14,7 +14,7 @@ namespace com.landelia.ixnovan.usbhiddemo
         {
             get
             {
-                return new byte[] { 0x00,(byte)0xA4 , 0x04, 0x00, 0x08,(byte)0xA0,0x00 ,0x00,0x03,0x33,0x01,0x01,0x01 };
+                return new byte[] { 0x00,0xA4 , 0x04, 0x00, 0x08,0xA0,0x00 ,0x00,0x03,0x33,0x01,0x01,0x01 };
             }
         }
         /** 选择储蓄卡文件：3F00 02  00 A4 04 00 08 A0 00 00 03 33 01 01 02*/
@@ -22,25 +22,25 @@ namespace com.landelia.ixnovan.usbhiddemo
         {
             get
             {
-                return new byte[] { 0x00, (byte)0xA4, 0x04, 0x00, 0x08, (byte)0xA0, 0x00, 0x00, 0x03, 0x33, 0x01, 0x01, 0x02 };
+                return new byte[] { 0x00, 0xA4, 0x04, 0x00, 0x08, 0xA0, 0x00, 0x00, 0x03, 0x33, 0x01, 0x01, 0x02 };
             }
         }
 
         public static byte[] getTradingRecordCmdBytes(byte n)
         {
-            return new byte[] { 0x00, (byte)0xB2, n, 0x5C, 0x00 };
+            return new byte[] { 0x00, 0xB2, n, 0x5C, 0x00 };
         }
 
         public static byte[] CardNumberCmdBytes
         {
-            get { return new byte[] { 0x00, (byte)0xB2, 0x01, 0x0C, 0x1D }; }
+            get { return new byte[] { 0x00, 0xB2, 0x01, 0x0C, 0x1D }; }
         }
 
 
 
         public static string extractTradingRecordFromReturnBytes(byte[] returnBytes)
         {
-            if (returnBytes.Length > 42 && returnBytes[returnBytes.Length - 2] == (byte)0x90)
+            if (returnBytes.Length > 42 && returnBytes[returnBytes.Length - 2] == 0x90)
             {
                 String transTypeString = "交易";
 

@@ -19,7 +19,7 @@ namespace com.landelia.ixnovan.usbhiddemo
         {
             get
             {
-                return new byte[] { 0x00,(byte)0xa4, 0x04, 0x00, 0x07,(byte) 0x50, 0x41, 0x59, 0x2e, 0x53, 0x5a, 0x54, 0x00 };
+                return new byte[] { 0x00,0xa4, 0x04, 0x00, 0x07,0x50, 0x41, 0x59, 0x2e, 0x53, 0x5a, 0x54, 0x00 };
             }
         }
 
@@ -28,14 +28,14 @@ namespace com.landelia.ixnovan.usbhiddemo
         {
             get
             {
-                return new byte[] {(byte) 0x80, 0x5c, 0x00, 0x02, 0x04 };
+                return new byte[] {0x80, 0x5c, 0x00, 0x02, 0x04 };
             }
         }
 
         /** 交通卡交易记录命令 */
         public static byte[] getTradeCmdByte(byte n)
         {
-            return new byte[] { 0x00 , (byte)0xb2, n, (byte)0xc4, 0x00};
+            return new byte[] { 0x00 , 0xb2, n, 0xc4, 0x00};
         }
 
         /// <summary>
@@ -43,10 +43,10 @@ namespace com.landelia.ixnovan.usbhiddemo
         /// </summary>
         public static string getBalance(byte[] apduData)
         {
-            if (apduData != null && apduData.Length == 6 && apduData[4] == (byte)0x90 && apduData[5] == 0x00)
+            if (apduData != null && apduData.Length == 6 && apduData[4] == 0x90 && apduData[5] == 0x00)
             {
-                long b = ((apduData[1] & (byte)0xff) << 16) | ((apduData[2] & (byte)0xff) << 8) | (apduData[3] & (byte)0xff);
-                return ((long)(b / 100)).ToString() + "." + ((long)(b % 100)).ToString("D2");
+                long b = ((apduData[1] & 0xff) << 16) | ((apduData[2] & 0xff) << 8) | (apduData[3] & 0xff);
+                return (b / 100).ToString() + "." + (b % 100).ToString("D2");
             }
             return null;
         }
@@ -56,12 +56,12 @@ namespace com.landelia.ixnovan.usbhiddemo
         /// </summary>
         public static string getTrade(byte[] bytes)
         {
-            if (bytes != null && bytes.Length == 25 && bytes[24] == 0x00 && bytes[23] == (byte)0x90)
+            if (bytes != null && bytes.Length == 25 && bytes[24] == 0x00 && bytes[23] == 0x90)
             {
                 StringBuilder sBuilder = new StringBuilder();
                 //交易金额5、6、7、8字节
-                long transactionMoney = ((long)(bytes[5] & (byte)0xff) << 24) | ((long)(bytes[6] & (byte)0xff) << 16)
-                        | ((long)(bytes[7] & (byte)0xff) << 8) | (long)(bytes[8] & (byte)0xff);
+                long transactionMoney = ((long)(bytes[5] & 0xff) << 24) | ((long)(bytes[6] & 0xff) << 16)
+                        | ((long)(bytes[7] & 0xff) << 8) | (long)(bytes[8] & 0xff);
                 String transTypeString = "";
 
                 //交易类型9
