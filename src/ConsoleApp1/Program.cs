@@ -51,7 +51,7 @@ namespace ConsoleApp1
                         {
                             Log.d(TAG, "检测到金融IC卡");
                                     returnBytes = cpuCard.transceive(FinancialCard.SelectDepositCardPayFileCmdBytes);
-                                    string cardType1 = null;
+                                    string bankCardType = null;
                                     if (returnBytes.Length <= 2)
                                     {
                             Log.d(TAG, "检测到借记卡");
@@ -61,11 +61,11 @@ namespace ConsoleApp1
                                             Log.d("未知CPU卡！");
                                             return false;
                                         }
-                                        cardType1 = "借记卡";
+                                        bankCardType = "借记卡";
                         }
                     else
                                     {
-                                        cardType1 = "储蓄卡";
+                                        bankCardType = "储蓄卡";
                                     }
 
                                     returnBytes = cpuCard.transceive(FinancialCard.CardNumberCmdBytes);
@@ -76,7 +76,7 @@ namespace ConsoleApp1
                                         return false;
                                     }
 
-                                    Log.d(cardType1 + "卡号：" + cardNumber);
+                                    Log.d(bankCardType + "卡号：" + cardNumber);
                             Log.d(TAG, "交易记录：");
                             for (byte i = 1; i <= 10; i++)
                                     {
@@ -233,11 +233,10 @@ namespace ConsoleApp1
                     byte version = usbNfcDevice.getDeviceVersions();
                     Log.i(string.Format("设备版本：{0:x2}", version));
 
-                    bool res;
                     try
                     {
                        usbNfcDevice.closeRf();//For DDK6051、DDK6010 ,close rf before polling card, Be sure to close it after using it
-                        res = usbNfcDevice.startAutoSearchCard(200, 2);//polling card DDK6050 Support repeated polling card，But it is best to close the antenna after each use
+                        usbNfcDevice.startAutoSearchCard(200, 2);//polling card DDK6050 Support repeated polling card，But it is best to close the antenna after each use
                                                               //0.2 second interval
 
                     }

@@ -137,7 +137,6 @@ namespace alvitia.nfc.Card{
 
         public virtual bool longWrite(byte startAddress, byte[] writeBytes)
         {
-            byte scAddress = startAddress;
             // Byte 0x0E of the block read from page 0 picks the capacity. An unknown value falls
             // back to the NTAG213 size.
             byte[] tagData = read(0x00);
@@ -163,7 +162,7 @@ namespace alvitia.nfc.Card{
             // The end of the write, counted from page 0, may pass the data size by 16 bytes, the
             // four pages before user data. Example for NTAG213 starting at page 4: 144 bytes gives
             // 144 + 16 = 160 and passes. 145 bytes throws.
-            if (writeBytes.Length + (scAddress & 0xFF) * 4 > size + 0x10)
+            if (writeBytes.Length + startAddress * 4 > size + 0x10)
             {
                 throw new CardNoResponseException(ERR_MEMORY_OUT);
             }
@@ -214,7 +213,6 @@ namespace alvitia.nfc.Card{
         {
             // This listener stays in the field after the call returns.
             mOnReceiveWriteScheduleListener = listener;
-            byte scAddress = startAddress;
             byte[] tagData = read(0x00);
             // from “00” ，“14” means all Memory size;  
 
@@ -235,7 +233,7 @@ namespace alvitia.nfc.Card{
                     break;
             }
 
-            if (writeBytes.Length + (scAddress & 0xFF) * 4 > size + 0x10)
+            if (writeBytes.Length + startAddress * 4 > size + 0x10)
             {
                 throw new CardNoResponseException(ERR_MEMORY_OUT);
             }

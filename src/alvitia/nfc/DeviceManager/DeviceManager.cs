@@ -342,10 +342,7 @@ namespace alvitia.nfc.DeviceManager
         public void DataReceived(byte[] data)
         {
             //直接加数据，每次判断
-            int rs = comByteManager.rcvData(data);
-            if (rs == 2)
-            {
-            }
+            comByteManager.rcvData(data);
         }
 
         /// <summary>
@@ -607,7 +604,7 @@ namespace alvitia.nfc.DeviceManager
                     cpuCard = null; mifare = null; iso15693Card = null; iso14443bCard = null; feliCa = null; ntag21x = null; ultralight = null; desFire = null; topaz = null;
                     if (comByteManager.getCmdRunStatus() && isCardResponseComplete(rcvBytes))
                     {
-                        int cardType = (int)rcvBytes[0];     //最近的卡片类型
+                        int cardType = rcvBytes[0];     //最近的卡片类型
                         mCardType = cardType;
                         byte[] bytCardSn;
                         byte[] bytCarATS;
